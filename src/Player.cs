@@ -375,12 +375,12 @@ internal sealed class Player : Form {
       // Writing to a .tmp file and then moving it means a reader never sees a partly written
       // latest.json.
       File.WriteAllText(latest + ".tmp", wrapped);
-      File.Move(latest + ".tmp", latest, overwrite: true);
+      if (File.Exists(latest)) File.Replace(latest + ".tmp", latest, null); else File.Move(latest + ".tmp", latest);
       string history = Path.Combine(root, "history.jsonl");
       // Once the history passes 2 MiB it becomes history.jsonl.previous, replacing the older copy,
       // and a new file is started.
       if (File.Exists(history) && new FileInfo(history).Length > 2L * 1024 * 1024)
-        File.Move(history, history + ".previous", overwrite: true);
+        { File.Delete(history + ".previous"); File.Move(history, history + ".previous"); }
       File.AppendAllText(history, wrapped + Environment.NewLine);
       if (argsCueTrace && launchSpotify)
         await RecordCues(doc.RootElement.GetProperty("session").GetString());
@@ -399,7 +399,7 @@ internal sealed class Player : Form {
     using JsonDocument cue = JsonDocument.Parse(snapshot);
     string path = Path.Combine(root, "cue-history.jsonl");
     if (File.Exists(path) && new FileInfo(path).Length > 4L * 1024 * 1024)
-      File.Move(path, path + ".previous", overwrite: true);
+      { File.Delete(path + ".previous"); File.Move(path, path + ".previous"); }
     string wrapped = JsonSerializer.Serialize(new {
       checkedAt = DateTimeOffset.UtcNow, session, trace = cue.RootElement
     });
@@ -455,10 +455,9 @@ internal sealed class Player : Form {
   static string[] SelectMusic() {
     string music = Environment.GetFolderPath(Environment.SpecialFolder.MyMusic);
     if (string.IsNullOrEmpty(music) || !Directory.Exists(music)) return [];
-    // Recursion stops at depth 8, and reparse points are skipped, so links cannot lead the scan
-    // into loops.
+    // Reparse points are skipped, so links cannot lead the scan into loops.
     var options = new EnumerationOptions {
-      RecurseSubdirectories = true, IgnoreInaccessible = true, MaxRecursionDepth = 8,
+      RecurseSubdirectories = true, IgnoreInaccessible = true,
       AttributesToSkip = FileAttributes.System | FileAttributes.ReparsePoint
     };
     // Sorted case-insensitively before the cap, so the same folder always yields the same first

@@ -408,6 +408,7 @@ internal sealed class Player : Form {
 
   async Task Pacing() {
     if (!ready || busy) return;
+    busy = true;
     try {
       // The page answers true only when it can measure, so for example a stopped player gets the
       // hint below.
@@ -439,7 +440,7 @@ internal sealed class Player : Form {
       Set("No complete pacing sample. Keep the player visible during the next test.");
     } catch (Exception ex) {
       Set("Pacing test failed: " + ex.Message);
-    }
+    } finally { busy = false; }
   }
 
   async Task OpenFiles() {

@@ -26,7 +26,9 @@ sealed class Session : IDisposable {
 
   // Starts on a fresh Music folder holding a tone of each length given, and no data.
   public Session(double[] tones, params string[] args) {
-    if (Directory.Exists(Home)) Directory.Delete(Home, true);
+    // The last run's browser helpers may still be writing there as they end.
+    for (int tries = 0; Directory.Exists(Home); tries++)
+      try { Directory.Delete(Home, true); } catch (IOException) when (tries < 50) { Thread.Sleep(100); }
     Directory.CreateDirectory(Music);
     for (int i = 0; i < tones.Length; i++) Tone(Path.Combine(Music, $"track{i + 1}.wav"), tones[i]);
     Directory.CreateDirectory(Data);

@@ -66,6 +66,8 @@ internal sealed class Player : Form {
   /// Shared guard between PlayLibrary and Pacing so that only one of them runs at a time.
   /// </summary>
   bool busy;
+  // Set on the first completed navigation, so a reload does not launch again.
+  bool launched;
   bool full;
   readonly System.Windows.Forms.Timer reportTimer;
   /// <summary>
@@ -256,7 +258,8 @@ internal sealed class Player : Form {
         // In verify mode the self-check replaces the launch options, and no checkpoint timer is
         // started.
         if (verify) await Verify();
-        else {
+        else if (!launched) {
+          launched = true;
           if (launchSpotify) {
             await StartSpotify();
             Flip();
@@ -319,6 +322,7 @@ internal sealed class Player : Form {
       process.Dispose();
       throw new InvalidOperationException("Spotify capture did not start.");
     }
+    StopSpotify();
     spotifyCapture = process;
     // The pump runs unawaited and stops by itself once this process is no longer the current
     // helper.

@@ -50,7 +50,7 @@ internal sealed class Player : Form {
   readonly bool verify;
   readonly bool launchLibrary;
   readonly bool launchSpotify;
-  readonly bool argsCueTrace;
+  readonly bool cueTrace;
   /// <summary>
   /// The running capture helper; cleared before it is killed, so its output pump sees the mismatch
   /// and stops.
@@ -89,7 +89,7 @@ internal sealed class Player : Form {
     status = new ToolStripStatusLabel("Opening local stage…");
     footer = new StatusStrip { BackColor = Color.FromArgb(15, 19, 28), ForeColor = Color.Gainsboro };
     reportTimer = new System.Windows.Forms.Timer { Interval = 15000 };
-    argsCueTrace = args.Contains("--cue-trace");
+    cueTrace = args.Contains("--cue-trace");
     verify = args.Contains("--verify");
     // Verify mode overrides both launch flags, so a self-check never starts the library or the
     // capture feed.
@@ -282,7 +282,7 @@ internal sealed class Player : Form {
           }
           // Cue tracing needs both flags, which is also the condition Record uses before saving
           // cue snapshots.
-          if (argsCueTrace && launchSpotify) await Eval("window.umbraCueTrace?.enable()");
+          if (cueTrace && launchSpotify) await Eval("window.umbraCueTrace?.enable()");
           reportTimer.Tick += async (_, _) => await Record();
           reportTimer.Start();
         }
@@ -386,7 +386,7 @@ internal sealed class Player : Form {
       if (File.Exists(history) && new FileInfo(history).Length > 2L * 1024 * 1024)
         { File.Delete(history + ".previous"); File.Move(history, history + ".previous"); }
       File.AppendAllText(history, wrapped + Environment.NewLine);
-      if (argsCueTrace && launchSpotify)
+      if (cueTrace && launchSpotify)
         await RecordCues(doc.RootElement.GetProperty("session").GetString());
     } catch (Exception) {
     } finally {

@@ -550,8 +550,8 @@ internal sealed class Player : Form {
         // decoded to a string first and parsed afterwards.
         string? stats = JsonSerializer.Deserialize<string>(await Eval("JSON.stringify({starts:libraryRun.starts,wraps:libraryRun.wraps,skips:libraryRun.skipped,tracks:libraryRun.files.length,source:media.src.split(':')[0],audio:ctx?.state??null})"));
         if (stats != null) {
-          using var stats_doc = JsonDocument.Parse(stats);
-          var doc = stats_doc.RootElement;
+          using var statsDoc = JsonDocument.Parse(stats);
+          var doc = statsDoc.RootElement;
           if (selected == 2 && doc.GetProperty("starts").GetInt32() >= 3 &&
               doc.GetProperty("wraps").GetInt32() >= 1 && doc.GetProperty("skips").GetInt32() == 0) {
             var loop = doc.Clone();
@@ -564,8 +564,8 @@ internal sealed class Player : Form {
             // GPU renderer is drawing frames.
             string started = await Eval("localPace.start(1600)");
             await Task.Delay(2300);
-            using var final_doc = JsonDocument.Parse(await Eval("({tracks:libraryRun.files.length,starts:libraryRun.starts,local:!nativeMode,progress:media.currentTime,running:ctx?.state,gpuFrames:directOrbit?.stats.frames??0,gpu:glOrbitEnabled,pace:localPace.result!==null})"));
-            var final = final_doc.RootElement;
+            using var finalDoc = JsonDocument.Parse(await Eval("({tracks:libraryRun.files.length,starts:libraryRun.starts,local:!nativeMode,progress:media.currentTime,running:ctx?.state,gpuFrames:directOrbit?.stats.frames??0,gpu:glOrbitEnabled,pace:localPace.result!==null})"));
+            var final = finalDoc.RootElement;
             bool ok = selected > 0 && final.GetProperty("tracks").GetInt32() == selected &&
               final.GetProperty("starts").GetInt32() > 0 && final.GetProperty("progress").GetDouble() > 0.1 &&
               final.GetProperty("local").GetBoolean() && started == "true" && final.GetProperty("pace").GetBoolean() &&

@@ -357,7 +357,6 @@ internal sealed class Player : Form {
           }));
         }
       }
-    } catch (ObjectDisposedException) {
     } catch (Exception) {
     }
   }

@@ -554,10 +554,9 @@ internal sealed class Player : Form {
           if (selected == 2 && doc.GetProperty("starts").GetInt32() >= 3 &&
               doc.GetProperty("wraps").GetInt32() >= 1 && doc.GetProperty("skips").GetInt32() == 0) {
             var loop = doc.Clone();
-            string[] music = SelectMusic();
             // The second stage plays the real Music folder; an empty folder returns 0, which makes
             // the result fail.
-            selected = await PlayLibrary(music);
+            selected = await PlayLibrary(SelectMusic());
             await Task.Delay(850);
             // A short 1.6-second pacing run, checked after a 2.3-second wait, confirms that the
             // GPU renderer is drawing frames.

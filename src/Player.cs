@@ -242,7 +242,7 @@ internal sealed class Player : Form {
       // Key presses inside the focused page do not reach ProcessCmdKey, so this capture-phase
       // listener turns the same keys into messages for the handler above.
       await core.AddScriptToExecuteOnDocumentCreatedAsync(
-        "if(location.href==='https://umbra.invalid/player.html?renderer=gpu')addEventListener('keydown',e=>{\n" +
+        "if(location.href==='" + Page + "')addEventListener('keydown',e=>{\n" +
         " const k=e.key==='F11'?'full':e.key==='F9'?'music':e.key==='F8'?'pace':e.key==='Escape'?'exit-full':null;\n" +
         " if(k){e.preventDefault();e.stopImmediatePropagation();chrome.webview.postMessage(k);}\n" +
         "},true);");
